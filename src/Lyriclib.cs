@@ -5,7 +5,10 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using Lyriclib.Flac;
+using Lyriclib.Lyrics;
 using UnityEngine;
+
+[assembly: InternalsVisibleTo("Lyriclib.Tests")]
 
 namespace Lyriclib
 {
@@ -178,6 +181,21 @@ namespace Lyriclib
         /// <summary>True while a clip is registered for that track CRC.</summary>
         public static bool IsTrackRegistered(uint crc) => FlacMusicSupport.IsTrackRegistered(crc);
 
+        /// <summary>The lyric overlay moved to another track.</summary>
+        public static event Action<LyricTrackInfo> TrackChanged;
+
+        /// <summary>The track stopped and its lyrics were dropped.</summary>
+        public static event Action TrackStopped;
+
+        /// <summary>The lyric overlay was shown (true) or hidden (false).</summary>
+        public static event Action<bool> VisibilityChanged;
+
+        internal static void RaiseTrackChanged(LyricTrackInfo info) => TrackChanged?.Invoke(info);
+
+        internal static void RaiseTrackStopped() => TrackStopped?.Invoke();
+
+        internal static void RaiseVisibilityChanged(bool visible) => VisibilityChanged?.Invoke(visible);
+
         /// <summary>Decode, build the clip and register it in one call.</summary>
         public static AudioClip LoadTrack(string path, out string error)
         {
@@ -233,8 +251,8 @@ namespace Lyriclib
     }
 
     /// <summary>
-    /// Plugin entry point: binds the config, hands it to the flac music support
-    /// and ticks that support every frame.
+    /// Plugin entry point: binds the config, hands it to the flac music support and
+    /// the lyric subsystem and ticks both every frame.
     /// </summary>
     [BepInPlugin("Lyriclib", "Lyriclib", "1.0.0")]
     public sealed class LyriclibPlugin : BaseUnityPlugin
@@ -263,6 +281,7 @@ namespace Lyriclib
             // Initialize runs after the config is bound, so the support always receives a live
             // entry.
             FlacMusicSupport.Initialize(_enabled, Logger);
+            LyriclibLyrics.Initialize(Logger, Config, Path.GetDirectoryName(typeof(LyriclibPlugin).Assembly.Location));
 
             Logger.LogInfo("Lyriclib 1.0.0 loaded: flac playback for "
                 + "CustomBoomboxMusic, plus the shared Lyriclib API.");
@@ -276,6 +295,12 @@ namespace Lyriclib
             {
                 support.Tick();
             }
+            LyriclibLyrics.Tick(Time.deltaTime);
+        }
+
+        private void OnDestroy()
+        {
+            LyriclibLyrics.Shutdown();
         }
     }
 }

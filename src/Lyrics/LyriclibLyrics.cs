@@ -716,6 +716,8 @@ namespace Lyriclib.Lyrics
         {
             PlaybackTracker.Shutdown();
             LyricOverlay.Destroy();
+            // The overlay is gone, so the first Tick after a new Initialize builds it again.
+            _settingsDirty = true;
             // The flag is reset directly, so no visibility event is raised on shutdown.
             _overlayShown = false;
             _currentLineText = string.Empty;

@@ -461,7 +461,7 @@ internal static class PlaybackTracker
     /// <summary>
     /// A null target reads a static member. Any exception from the read yields null.
     /// </summary>
-    private static object? ReadMember(MemberInfo member, object? target)
+    internal static object? ReadMember(MemberInfo member, object? target)
     {
         if (member == null)
         {
@@ -511,7 +511,7 @@ internal static class PlaybackTracker
 
     // Finds the AudioManager member holding the playlist. Prefers a collection whose element
     // type carries an AudioClip, and falls back to a collection of AudioFile elements.
-    private static MemberInfo? FindClipsMember(Type? managerType, BindingFlags flags)
+    internal static MemberInfo? FindClipsMember(Type? managerType, BindingFlags flags)
     {
         if (managerType == null)
         {
@@ -568,7 +568,7 @@ internal static class PlaybackTracker
     /// Handles only arrays and generic types, taking the first generic argument. Non-generic
     /// collections give null and are skipped.
     /// </summary>
-    private static Type? ElementTypeOf(Type collectionType)
+    internal static Type? ElementTypeOf(Type collectionType)
     {
         if (collectionType.IsArray)
         {
@@ -765,7 +765,7 @@ internal static class PlaybackTracker
     /// Returns the first match in assembly load order. An assembly whose types cannot be loaded is
     /// skipped entirely. A null hint matches any namespace.
     /// </summary>
-    private static Type? FindType(string name, string? namespaceHint)
+    internal static Type? FindType(string name, string? namespaceHint)
     {
         try
         {
