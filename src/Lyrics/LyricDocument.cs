@@ -76,10 +76,11 @@ public sealed class LyricDocument
                 }
             }
 
-            // A line with several time tags is sung at each of them; its word times move along.
+            // A line with several time tags is sung at each of them. Its word tags are written for
+            // the earliest, and move along to the others.
             foreach (double time in times)
             {
-                lines.Add(ParseLine(time, time - times[0], rest));
+                lines.Add(ParseLine(time, time - times.Min(), rest));
             }
         }
 
