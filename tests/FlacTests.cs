@@ -114,7 +114,7 @@ public class FlacTests
         Assert.True(LyriclibApi.IsBoomboxAvailable);
         Assert.True(LyriclibApi.IsInCustomBoomboxMusicFolder(Path.Combine(plugins, "Pack", "CustomBoomboxMusic", "x", "b.flac")));
         Assert.False(LyriclibApi.IsInCustomBoomboxMusicFolder(Path.Combine(plugins, "Pack", "b.flac")));
-        Assert.False(LyriclibApi.IsInCustomBoomboxMusicFolder(Path.Combine(host.Root, "CustomBoomboxMusic", "b.flac")));
+        Assert.False(LyriclibApi.IsInCustomBoomboxMusicFolder(Path.Combine(host.Root, "notplugins", "CustomBoomboxMusic", "b.flac")));
         Assert.Equal(0xCBF43926u, LyriclibApi.ComputeTrackCrc(Encoding.ASCII.GetBytes("123456789")));
 
         Assert.False(LyriclibApi.TryRegisterTrack(Path.Combine(plugins, "b.flac"), clip, 1, out string? error));

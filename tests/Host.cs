@@ -26,6 +26,9 @@ internal sealed class Host : IDisposable
         Clear();
         Paths.BepInExRootPath = Root;
         Directory.CreateDirectory(MusicDir);
+        // LyriclibLyrics keeps the resolved shared folder while its setting's text stays the same,
+        // so each test names its own.
+        Config("[1. General]\nSharedLyricFolder = " + Path.Combine(Root, "lyrics") + "\n");
     }
 
     public string MusicDir => Path.Combine(Root, "plugins", "CustomBoomboxMusic");
@@ -42,8 +45,12 @@ internal sealed class Host : IDisposable
         AudioManager.Tracks.Clear();
     }
 
-    /// <summary>Saved settings, read when the plugin starts.</summary>
-    public void Config(string text) => Write(Path.Combine(Root, "config", "Lyriclib.cfg"), text);
+    /// <summary>Adds saved settings, read when the plugin starts.</summary>
+    public void Config(string text)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "config"));
+        File.AppendAllText(Path.Combine(Root, "config", "Lyriclib.cfg"), text);
+    }
 
     public static string Write(string path, string text)
     {

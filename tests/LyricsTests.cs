@@ -56,7 +56,8 @@ public class LyricsTests
         host.Track("Other", "[00:00.10]other line\n");
         host.Start();
         Host.Source("Other", boombox: false, play: false);
-        Host.Source("Song", boombox: false);
+        // Clip names are matched ignoring case.
+        Host.Source("SONG", boombox: false);
         Host.Source("Unknown", boombox: false);
 
         Host.Frames(7);
@@ -66,19 +67,18 @@ public class LyricsTests
     }
 
     [Fact]
-    public void ReloadCatalog_PicksUpANewLrcAndAnEditedOne()
+    public void ReloadCatalog_PicksUpANewTrackAndAnEditedLrc()
     {
         using var host = new Host();
-        string audio = host.Track("Song", lrc: null);
         host.Start();
-        LyriclibLyrics.PushPlayback(audio, 2.0, 30);
-        Host.Frames(1);
-        Assert.False(LyriclibLyrics.HasLyrics);
+        string lrc = Path.ChangeExtension(host.Track("Song"), ".lrc");
+        Host.Source("Song");
+        Host.Frames(2);
+        Assert.Equal(string.Empty, LyriclibLyrics.CurrentTrackName);
 
-        string lrc = Host.Write(Path.ChangeExtension(audio, ".lrc"), Host.Lrc);
         LyriclibLyrics.ReloadCatalog();
-        Host.Frames(1);
-        Assert.Equal("second line", LyriclibLyrics.CurrentLine);
+        Host.Frames(2);
+        Assert.Equal("first line", LyriclibLyrics.CurrentLine);
 
         Host.Write(lrc, "[00:01.00]edited line\n");
         LyriclibLyrics.ReloadCatalog();

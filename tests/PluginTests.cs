@@ -48,6 +48,33 @@ public class PluginTests
     }
 
     [Fact]
+    public void FlacSupport_LogsAFailedFileOnce_AndTriesItAgainOnceItChanges()
+    {
+        using var host = new Host();
+        File.Copy(Host.Data("stereo16.flac"), Path.Combine(host.MusicDir, "good.flac"));
+        string bad = Host.Write(Path.Combine(host.MusicDir, "bad.flac"), "not flac");
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try
+        {
+            // 5 s of frames: three scans of the music folder.
+            host.Start(20);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Single(log.ToString().Split('\n'), line => line.Contains("flac track not loaded"));
+        Assert.Contains("bad.flac: not a native FLAC stream", log.ToString());
+
+        File.Copy(Host.Data("mono24.flac"), bad, true);
+        File.SetLastWriteTimeUtc(bad, DateTime.UtcNow.AddMinutes(1));
+        Host.Frames(8);
+        Assert.Equal(2, AudioManager.Tracks.Count);
+    }
+
+    [Fact]
     public void PushPlayback_ShowsTheLinesAndRaisesTrackChanged_ClearPlaybackClearsAndRaisesTrackStopped()
     {
         using var host = new Host();
