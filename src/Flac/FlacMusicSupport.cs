@@ -15,7 +15,7 @@ namespace Lyriclib.Flac;
 // Plays flac through CustomBoomboxMusic, which loads every other format itself: the .flac files
 // in its music folders are decoded here and added to its playlist. The playlist is reached by
 // reflection, the way PlaybackTracker reads it.
-public sealed class FlacMusicSupport
+internal sealed class FlacMusicSupport
 {
     /// <summary>Music folders are scanned at most once every this many seconds.</summary>
     private const float ScanInterval = 2f;
