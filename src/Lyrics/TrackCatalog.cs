@@ -38,12 +38,12 @@ internal static class TrackCatalog
     /// </summary>
     public static void Refresh(IEnumerable<string> roots, string? sharedLyricDir, bool force)
     {
-        var rootList = roots.ToList();
-        if (!force && _lastRoots != null && _lastRoots.SequenceEqual(rootList, StringComparer.OrdinalIgnoreCase)
+        if (!force && _lastRoots != null && _lastRoots.SequenceEqual(roots, StringComparer.OrdinalIgnoreCase)
             && string.Equals(_lastSharedDir, sharedLyricDir, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
+        var rootList = roots.ToList();
         _lastRoots = rootList;
         _lastSharedDir = sharedLyricDir;
 
