@@ -80,13 +80,14 @@ internal sealed class FlacMusicSupport
             return false;
         }
 
+        string full = Path.GetFullPath(path);
         Type entryType = PlaybackTracker.ElementTypeOf(playlist!.GetType())!;
         object entry = Activator.CreateInstance(entryType);
         entryType.GetProperty("AudioClip")!.SetValue(entry, clip);
-        entryType.GetProperty("FilePath")!.SetValue(entry, Path.GetFullPath(path));
+        entryType.GetProperty("FilePath")!.SetValue(entry, full);
         playlist.Add(entry);
         support!._registered[crc] = entry;
-        support._fileCrcs[Path.GetFullPath(path)] = crc;
+        support._fileCrcs[full] = crc;
         return true;
     }
 
