@@ -12,14 +12,15 @@ public class LyricsTests
     public void Boombox_PlayingACataloguedTrack_ShowsTitleSweptCurrentLineAndNextLine()
     {
         using var host = new Host();
-        host.Config("[2. Display]\nShowTrackTitle = true\n[3. Karaoke]\nSyncOffsetSeconds = 0.5\n");
+        host.Config("[2. Display]\nShowTrackTitle = true\n[3. Karaoke]\nSyncOffsetSeconds = -0.5\n");
         host.Track("Song");
         host.Start();
         Host.Source("Song");
 
         Host.Frames(7);
 
-        // The playhead is at 1.75 s, and 2.25 s with the offset: a quarter of "second line".
+        // The playhead is at 1.75 s; an offset of -0.5 shows the lyrics earlier, at 2.25 s: a
+        // quarter of "second line".
         Assert.Equal(2.25, LyriclibLyrics.PlaybackTime);
         Assert.Equal("second line", LyriclibLyrics.CurrentLine);
         Assert.Equal("third line", LyriclibLyrics.NextLine);

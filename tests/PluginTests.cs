@@ -106,6 +106,12 @@ public class PluginTests
             Assert.False(LyriclibLyrics.IsOverlayVisible);
             Assert.True(stopped >= 1);
             Assert.Equal(new[] { true, false }, visibility);
+
+            // A track with no lyric stays hidden, with no show and hide on every frame.
+            LyriclibLyrics.PushPlayback(Path.Combine(host.MusicDir, "None.ogg"), 1, 30, "None");
+            Host.Frames(3);
+            Assert.False(changed[^1].HasLyrics);
+            Assert.Equal(new[] { true, false }, visibility);
         }
         finally
         {

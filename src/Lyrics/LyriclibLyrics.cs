@@ -285,7 +285,6 @@ namespace Lyriclib.Lyrics
             }
 
             DiagShown(state.DisplayName);
-            SetOverlayVisible(true);
             Render(state);
         }
 
@@ -438,10 +437,12 @@ namespace Lyriclib.Lyrics
             }
 
             if (_document == null || _document.IsEmpty) { SetOverlayVisible(false); return; }
+            // Shown only once there are lines, so a track without lyrics doesn't flicker.
+            SetOverlayVisible(true);
 
-            // The offset is added to the playhead, e.g. a clip time of 20 s with an offset of 0.5
-            // looks up lyrics at 20.5 s.
-            _playbackTime = state.Time + _timeOffsetSeconds;
+            // A positive offset shows the lyrics later: a clip time of 20 s with an offset of 0.5
+            // looks up lyrics at 19.5 s.
+            _playbackTime = state.Time - _timeOffsetSeconds;
             // Before the first line index is -1: the current line stays empty and the next line
             // shows Lines[0].
             int index = _document.IndexAt(_playbackTime);

@@ -181,7 +181,7 @@ internal static class PlaybackTracker
             TrackEntry? boomEntry = MatchEntry(boomClip!);
             if (boomEntry != null)
             {
-                Commit(BuildState(boombox!, boomEntry));
+                Commit(BuildState(boombox!, boomEntry, "boombox"));
                 Diagnose("boombox source: " + boomClip!.name + " -> " + boomEntry.Name);
                 return;
             }
@@ -250,7 +250,7 @@ internal static class PlaybackTracker
             return;
         }
 
-        Commit(BuildState(bestSource, bestEntry));
+        Commit(BuildState(bestSource, bestEntry, "scene"));
         Diagnose("scan source: " + bestSource.clip!.name + " -> " + bestEntry.Name);
     }
 
@@ -294,7 +294,7 @@ internal static class PlaybackTracker
         return entry;
     }
 
-    private static PlaybackState BuildState(AudioSource source, TrackEntry entry)
+    private static PlaybackState BuildState(AudioSource source, TrackEntry entry, string origin)
     {
         return new PlaybackState
         {
@@ -304,7 +304,7 @@ internal static class PlaybackTracker
             DisplayName = entry.Name,
             Time = source != null ? source.time : 0f,
             Duration = source != null && source.clip != null ? source.clip.length : 0f,
-            Source = "boombox"
+            Source = origin
         };
     }
 
