@@ -1,6 +1,3 @@
-using BepInEx.Logging;
-using UnityEngine;
-
 namespace Lyriclib.Lyrics;
 
 // One catalogued track: its audio file, its lyric file, its display name and its lookup key.
