@@ -236,8 +236,7 @@ namespace Lyriclib.Lyrics
             // else unparseable uses the fallback colour.
             if (!cleaned.StartsWith("#", StringComparison.Ordinal)) { cleaned = "#" + cleaned; }
 
-            Color parsed;
-            if (!ColorUtility.TryParseHtmlString(cleaned, out parsed)) { return fallback; }
+            if (!ColorUtility.TryParseHtmlString(cleaned, out Color parsed)) { return fallback; }
 
             return parsed;
         }
@@ -374,7 +373,7 @@ namespace Lyriclib.Lyrics
         private static Type _roundType;
         private static PropertyInfo _roundInstance;
 
-        private static System.Reflection.PropertyInfo RoundInstanceProperty()
+        private static PropertyInfo RoundInstanceProperty()
         {
             // The search runs once; a null result is cached as well, so assemblies loaded
             // afterwards are not searched again.
@@ -397,11 +396,11 @@ namespace Lyriclib.Lyrics
             return _roundInstance;
         }
 
-        private static System.Type FindType(string simpleName)
+        private static Type FindType(string simpleName)
         {
             try
             {
-                Assembly[] all = System.AppDomain.CurrentDomain.GetAssemblies();
+                Assembly[] all = AppDomain.CurrentDomain.GetAssemblies();
                 for (int i = 0; i < all.Length; i++)
                 {
                     Type[] types;
