@@ -258,7 +258,7 @@ namespace Lyriclib
     public sealed class LyriclibPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// This is set in Awake and is never cleared in the code shown.
+        /// Set in Awake and never cleared.
         /// </summary>
         internal static LyriclibPlugin Instance;
         internal static ManualLogSource Log;

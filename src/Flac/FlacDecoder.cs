@@ -743,8 +743,8 @@ public static class FlacDecoder
 
         int partitionOrder = (int)br.ReadBits(4);
         int partitions = 1 << partitionOrder;
-        // Every partition holds blockSize >> order samples; the first one leaves out the warm-up
-        // samples.
+        // Every partition holds blockSize >> partitionOrder samples; the first one leaves out the
+        // warm-up samples.
         int partitionSamples = blockSize >> partitionOrder;
         if (partitionSamples == 0)
         {
